@@ -30,7 +30,7 @@ namespace QuariRo.AndromedaSetup
         private const string regFrameworkRootParam = "InstallRoot";
 
         //Папка .NET Frmework по-умолчанию
-        private const string defaultFrameworkPath = @"c:\windows\Microsoft.NET\Framework\v2.0.50727";
+        private const string defaultFrameworkPath = @"c:\windows\Microsoft.NET\Framework\";
 
         private const string versionFramework = "v2.0.50727";
 
