@@ -20,7 +20,6 @@ namespace System.Messaging
         public MessageQueue(string path)
         {
             name = NameOf(path);
-            if (!queues.ContainsKey(name)) throw new InvalidOperationException("The queue " + path + " does not exist.");
         }
 
         public string QueueName

@@ -20,14 +20,16 @@ namespace QuariRo.AndromedaSetup.Tests
 
         public readonly string Data = Path.Combine(Path.GetTempPath(), "helper-tests-" + Guid.NewGuid().ToString("N"));
 
-        public readonly string Server = "127.0.0.1," + FreePort();
+        public readonly string Server;
 
         private readonly Process server;
 
         public HelperFixture()
         {
             Directory.CreateDirectory("C:");
-            string start = String.Join(" ", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe"), Data, Server.Substring(10), Password, Instance);
+            int port = FreePort();
+            Server = "127.0.0.1," + port;
+            string start = String.Join(" ", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SqlServer.exe"), Data, port, Password, Instance);
             server = Process.Start(new ProcessStartInfo("mono", start) { UseShellExecute = false, RedirectStandardOutput = true });
             // The server says that it listens.
             server.StandardOutput.ReadLine();
