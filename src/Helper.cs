@@ -68,8 +68,8 @@ namespace QuariRo.AndromedaSetup
 
         public string GetIISVersion()
         {
-            int majorVersion = (int)Registry.GetValue(regIISRoot, regIISMajorVersionParam, 0);
-            int minorVersion = (int)Registry.GetValue(regIISRoot, regIISMinorVersionParam, 0);
+            int majorVersion = (int)(Registry.GetValue(regIISRoot, regIISMajorVersionParam, 0) ?? 0);
+            int minorVersion = (int)(Registry.GetValue(regIISRoot, regIISMinorVersionParam, 0) ?? 0);
             return String.Format("{0}.{1}.0.0", majorVersion, minorVersion);
         }
 
@@ -405,8 +405,9 @@ namespace QuariRo.AndromedaSetup
             int majorVersion = 9; //SQL2005
             int minorVersion = 3042; //Build for SP2
             // Only the major number and the build (index 2) are compared, and the minor number is
-            // ignored. "9.00.3042.00" passes, while "9.00.4035" or "10.0.3042" does not.
-            return ((GetVersion(version)[0] == majorVersion) && (GetVersion(version)[2] == minorVersion));
+            // ignored. "9.00.3042.00" and later builds such as "9.00.4035" pass, while "9.00.2047" or
+            // "10.0.3042" does not.
+            return ((GetVersion(version)[0] == majorVersion) && (GetVersion(version)[2] >= minorVersion));
         }
 
         public string GetServerType(string instanceName, string login, string password, bool isWindowsAuthenification)
@@ -508,7 +509,7 @@ namespace QuariRo.AndromedaSetup
                     }
                     catch (Exception errorRun)
                     {
-                        AddToLog("RunScript (" + lines + ")", errorRun.ToString());
+                        AddToLog("RunScript (" + builder.ToString() + ")", errorRun.ToString());
                         throw;
                     }
                     finally
@@ -540,7 +541,14 @@ namespace QuariRo.AndromedaSetup
             res.RelocateFiles.Add(rf);
             res.RelocateFiles.Add(rl);
 
-            res.SqlRestore(sqlServer);
+            try
+            {
+                res.SqlRestore(sqlServer);
+            }
+            finally
+            {
+                connection.Disconnect();
+            }
         }
 
         public int ParseAndRunScript(string instanceName, string login, string password, bool isWindowsAuthenification, string pathScript, string pathBackup, string pathDatabase, string pathLog)

@@ -64,7 +64,8 @@ namespace QuariRo.AndromedaSetup.Tests
             Assert.Equal(new[] { 9, 0, 3042, 0 }, helper.GetVersion("9.00.3042"));
             Assert.Throws<FormatException>(() => helper.GetVersion("9.00.3042.00.1"));
             Assert.True(helper.CheckSqlForSP2("9.00.3042.00"));
-            Assert.False(helper.CheckSqlForSP2("9.00.4035"));
+            Assert.True(helper.CheckSqlForSP2("9.00.4035"));
+            Assert.False(helper.CheckSqlForSP2("9.00.2047"));
             Assert.False(helper.CheckSqlForSP2("10.0.3042"));
         }
 
