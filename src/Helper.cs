@@ -252,7 +252,6 @@ namespace QuariRo.AndromedaSetup
 
         public string[] GetProcessInfoByName(string processName)
         {
-            string[] sp;
             Process[] procList;
             try
             {
@@ -264,8 +263,7 @@ namespace QuariRo.AndromedaSetup
                     // exception jumps to the catch, so the remaining processes are not checked.
                     if (procList[i].MainModule != null)
                     {
-                        sp = new string[] { procList[i].MainModule.FileName, procList[i].MainWindowTitle };
-                        return sp;
+                        return new string[] { procList[i].MainModule.FileName, procList[i].MainWindowTitle };
                     }
                 }
 
@@ -308,7 +306,6 @@ namespace QuariRo.AndromedaSetup
 
         private static Process GetProcessByID(Process[] procList, int id)
         {
-            Process p = null;
             for (int i = 0; i < procList.Length; i++)
             {
                 if (procList[i].Id == id)
@@ -316,7 +313,7 @@ namespace QuariRo.AndromedaSetup
                     return procList[i];
                 }
             }
-            return p;
+            return null;
         }
 
         private static List<Process> GetParentProcessName(int Id, Process[] procList)
@@ -379,7 +376,6 @@ namespace QuariRo.AndromedaSetup
         {
             DataTable servers = SmoApplication.EnumAvailableSqlServers(isLocal);
 
-            int recCount = servers.Rows.Count;
             List<string> instanceNames = new List<string>();
             foreach (DataRow drServer in servers.Rows)
             {
