@@ -94,9 +94,9 @@ namespace QuariRo.AndromedaSetup
         {
             // The same code page 1251 is used for reading and writing, so characters outside the
             // replaced text keep their bytes.
-            string lines = File.ReadAllText(fileName, Encoding.GetEncoding(1251));
-            lines = lines.Replace(oldValue, newValue);
-            File.WriteAllText(fileName, lines, Encoding.GetEncoding(1251));
+            string text = File.ReadAllText(fileName, Encoding.GetEncoding(1251));
+            text = text.Replace(oldValue, newValue);
+            File.WriteAllText(fileName, text, Encoding.GetEncoding(1251));
         }
 
         public void StringReplaceUTF8(string fileName, string oldValue, string newValue)
@@ -316,7 +316,7 @@ namespace QuariRo.AndromedaSetup
             return null;
         }
 
-        private static List<Process> GetParentProcessName(int Id, Process[] procList)
+        private static List<Process> GetParentProcesses(int Id, Process[] procList)
         {
             List<Process> pr = new List<Process>();
             Process tempProcess = null;
@@ -399,11 +399,11 @@ namespace QuariRo.AndromedaSetup
         public bool CheckSqlForSP2(string version)
         {
             int majorVersion = 9; //SQL2005
-            int minorVersion = 3042; //Build for SP2
+            int buildVersion = 3042; //Build for SP2
             // Only the major number and the build (index 2) are compared, and the minor number is
             // ignored. "9.00.3042.00" and later builds such as "9.00.4035" pass, while "9.00.2047" or
             // "10.0.3042" does not.
-            return ((GetVersion(version)[0] == majorVersion) && (GetVersion(version)[2] >= minorVersion));
+            return ((GetVersion(version)[0] == majorVersion) && (GetVersion(version)[2] >= buildVersion));
         }
 
         public string GetServerType(string instanceName, string login, string password, bool isWindowsAuthenification)
@@ -429,9 +429,9 @@ namespace QuariRo.AndromedaSetup
             result[0] = db.PrimaryFilePath;
 
             int i = 1;
-            foreach (LogFile drLogFile in db.LogFiles)
+            foreach (LogFile logFile in db.LogFiles)
             {
-                result[i] = System.IO.Path.GetDirectoryName(drLogFile.FileName);
+                result[i] = System.IO.Path.GetDirectoryName(logFile.FileName);
                 i++;
             }
 
@@ -447,12 +447,12 @@ namespace QuariRo.AndromedaSetup
             Server sqlServer = new Server(connection);
 
             List<string> databasesList = new List<string>();
-            foreach (Database drDatabase in sqlServer.Databases)
+            foreach (Database database in sqlServer.Databases)
             {
                 // System databases such as master are left out of the list.
-                if (!drDatabase.IsSystemObject)
+                if (!database.IsSystemObject)
                 {
-                    databasesList.Add(drDatabase.Name);
+                    databasesList.Add(database.Name);
                 }
             }
             connection.Disconnect();
